@@ -36,9 +36,7 @@ namespace EvreNia.Core.Web.Account
 
                 if (!succeeded)
                 {
-                    // The error names the role by its description, which may be null, and not by
-                    // roleName.
-                    throw new Exception("Seeding \"" + description + "\" role failed. Errors: " + string.Join(Environment.NewLine, errors));
+                    throw new Exception("Seeding \"" + roleName + "\" role failed. Errors: " + string.Join(Environment.NewLine, errors));
                 }
             }
         }

@@ -15,8 +15,7 @@ namespace EvreNia.Core.Web.Authorization
         }
 
         /// <summary>
-        /// succeededFunc runs only on success. Its own result is thrown away and 200 OK is always
-        /// returned.
+        /// succeededFunc runs only on success, and its result is returned.
         /// </summary>
         public async Task<IActionResult> AuthorizeAsync(ClaimsPrincipal user, int resourceId, string policyName, Func<Task<IActionResult>> succeededFunc)
         {
@@ -24,8 +23,7 @@ namespace EvreNia.Core.Web.Authorization
 
             if (result.Succeeded)
             {
-                await succeededFunc();
-                return new OkResult();
+                return await succeededFunc();
             }
 
             // Signed-in users are refused with 403 Forbid. Anonymous users get a challenge so that

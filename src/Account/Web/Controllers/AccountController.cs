@@ -5,7 +5,6 @@ using EvreNia.Core.Entities;
 using EvreNia.Core.Security.Authentication;
 using EvreNia.Core.User;
 using EvreNia.Core.Web.Account.Web.ViewModels;
-using EvreNia.Core.Web.Attributes;
 using EvreNia.Core.Web.EndpointValidation;
 using EvreNia.Core.Web.SignalR;
 using AutoMapper;

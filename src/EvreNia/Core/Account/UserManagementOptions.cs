@@ -1,0 +1,6 @@
+namespace EvreNia.Core.Account;
+
+public class UserManagementOptions
+{
+    public bool IsUserDeletionAllowed { get; set; }
+}

@@ -1,0 +1,8 @@
+namespace EvreNia.Core.Web.SignalR;
+
+public enum WebsocketMethodType
+{
+    Message,
+    ForceRefreshToken,
+    ForceLogout
+}
