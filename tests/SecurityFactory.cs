@@ -4,7 +4,10 @@ using System.Text;
 using EvreNia.Core.EntityFramework;
 using EvreNia.Core.Web;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.IdentityModel.JsonWebTokens;
@@ -34,7 +37,7 @@ public class SecurityFactory : WebApplicationFactory<Program>
         }
         if (ConfigureServices != null)
         {
-            builder.ConfigureServices(ConfigureServices);
+            builder.ConfigureTestServices(ConfigureServices);
         }
     }
 
@@ -74,4 +77,23 @@ public class SecurityFactory : WebApplicationFactory<Program>
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Token(userId, permissions));
         return client;
     }
+
+    /// <summary>
+    /// Connects to the hub with the token in the access_token query parameter, as browsers do.
+    /// </summary>
+    public async Task<HubConnection> ConnectHub(string userId, params string[] permissions)
+    {
+        var url = new Uri(Server.BaseAddress, "hubs/main?access_token=" + Token(userId, permissions));
+        var connection = new HubConnectionBuilder()
+            .WithUrl(url, o =>
+            {
+                o.HttpMessageHandlerFactory = _ => Server.CreateHandler();
+                o.Transports = HttpTransportType.LongPolling;
+            })
+            .Build();
+        await connection.StartAsync();
+        return connection;
+    }
+
+    public T Scoped<T>() where T : notnull => Services.CreateScope().ServiceProvider.GetRequiredService<T>();
 }
