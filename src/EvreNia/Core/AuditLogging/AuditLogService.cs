@@ -40,6 +40,6 @@ public class AuditLogService : IAuditLogService
             CreatedByCustomLocation = createdByCustomLocation,
             CreatedDate = DateTime.UtcNow
         });
-        db.SaveChangesAsync().GetAwaiter().GetResult();
+        db.SaveChanges();
     }
 }

@@ -10,6 +10,7 @@ public interface ICoreDbContext : IDisposable
     DbSet<MaintenanceEvent> MaintenanceEvents { get; }
     DbSet<AuditLog> AuditLogs { get; }
     DbSet<FileDownloadToken> FileDownloadTokens { get; }
+    int SaveChanges();
     Task<int> SaveChangesAsync(CancellationToken cancellationToken = default);
 }
 
