@@ -84,7 +84,7 @@ public class ServiceTests
         {
             await Task.Delay(100);
         }
-        Assert.Equal(["+u1", "+u2", "-u1"], onlineUsers.Calls.Order());
+        Assert.Equal(["+u1", "+u2", "-u1"], onlineUsers.Calls.Order(StringComparer.Ordinal));
     }
 
     [Fact]
