@@ -56,7 +56,7 @@ public class Program
         services.AddAutoMapper(cfg => cfg.AddProfiles(profiles));
 
         services.AddDbContext<CoreDbContext>(o => o.UseSqlite(builder.Configuration.GetConnectionString("Default")));
-        services.AddIdentityCore<ApplicationUser>()
+        services.AddIdentityCore<ApplicationUser>(o => o.Password.RequireLowercase = false)
             .AddRoles<ApplicationRole>()
             .AddEntityFrameworkStores<CoreDbContext>()
             .AddDefaultTokenProviders();

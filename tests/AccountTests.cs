@@ -224,10 +224,19 @@ public class AccountTests
     [InlineData("Abc:12", "Passwords must have at least one non alphanumeric character.")]
     [InlineData("Abc!de", "Passwords must have at least one digit ('0'-'9').")]
     [InlineData("abc!12", "Passwords must have at least one uppercase ('A'-'Z').")]
-    public async Task SuperAdminPasswordRules(string password, string error)
+    [InlineData("ADMIN!123", null)]
+    public async Task SuperAdminPasswordRules(string password, string? error)
     {
         var initializer = new SuperAdminInitializerService(null!, null!, null!, null!);
         var (succeeded, errors) = await initializer.ValidatePasswordAsync(password);
+        if (error == null)
+        {
+            Assert.True(succeeded);
+            using var factory = new SecurityFactory { Settings = { ["SuperAdmin:Password"] = password } };
+            var accountManager = factory.Scoped<IAccountManager>();
+            Assert.True(await accountManager.CheckPasswordAsync((await accountManager.GetUserByIdAsync(factory.AdminId))!, password));
+            return;
+        }
         Assert.False(succeeded);
         Assert.Equal([error], errors);
         Assert.True((await initializer.ValidatePasswordAsync("Abc!12")).Succeeded);
