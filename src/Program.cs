@@ -11,6 +11,7 @@ using EvreNia.Core.Maintenance;
 using EvreNia.Core.Security.Authentication;
 using EvreNia.Core.User;
 using EvreNia.Core.Web;
+using EvreNia.Core.Web.Account;
 using EvreNia.Core.Web.ApplicationStartup.Models;
 using EvreNia.Core.Web.FileDownloadTokens;
 using EvreNia.Core.Web.Module;
@@ -107,15 +108,12 @@ public class Program
         {
             options.DefaultPolicy = new AuthorizationPolicyBuilder(schemes).RequireAuthenticatedUser().Build();
             using var scope = provider.CreateScope();
-            foreach (var permissionProvider in scope.ServiceProvider.GetServices<IModuleAuthorizationPermissionProvider>())
+            var allModulePermissions = scope.ServiceProvider.GetRequiredService<IModelPermissionsService>().GetAllModulePermissions().GetAwaiter().GetResult();
+            foreach (var permission in allModulePermissions.SelectMany(m => m.PermissionGroups).SelectMany(g => g.Permissions))
             {
-                var modulePermissions = permissionProvider.GetModulePermissions().GetAwaiter().GetResult();
-                foreach (var permission in modulePermissions.PermissionGroups.SelectMany(g => g.Permissions))
-                {
-                    options.AddPolicy("Permission:" + permission.Name, policy => policy
-                        .AddAuthenticationSchemes(schemes)
-                        .AddRequirements(new OperationAuthorizationRequirement { Name = permission.Name }));
-                }
+                options.AddPolicy("Permission:" + permission.Name, policy => policy
+                    .AddAuthenticationSchemes(schemes)
+                    .AddRequirements(new OperationAuthorizationRequirement { Name = permission.Name }));
             }
         });
 
