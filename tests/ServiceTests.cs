@@ -69,7 +69,7 @@ public class ServiceTests
         var broadcast = new TaskCompletionSource();
         second.On<string>("Ping", text => { pings.Add(text); broadcast.TrySetResult(); });
 
-        await first.InvokeAsync("SendMessage", "u1", "hello");
+        await first.InvokeAsync("SendMessage", "u2", "hello");
         Assert.Equal("u1 0 hello", await message.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.Null(await first.InvokeAsync<object?>("ReceiveGenericMessageAsync", "Unknown", "x"));
 

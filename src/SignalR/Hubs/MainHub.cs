@@ -25,7 +25,7 @@ public class MainHub : Hub
 
     public async Task SendMessage(string user, string message)
     {
-        await Clients.All.SendAsync("Message", user, WebsocketMethodType.Message, message);
+        await Clients.All.SendAsync("Message", Context.UserIdentifier, WebsocketMethodType.Message, message);
     }
 
     /// <summary>
