@@ -80,6 +80,8 @@ public class MaintenanceTests
         Assert.Equal(HttpStatusCode.OK, await Post(client, "end/1"));
         Assert.Equal(HttpStatusCode.NoContent, await Status());
         Assert.Equal(HttpStatusCode.OK, await Plan(client, clock.UtcNow));
+        Assert.Equal(HttpStatusCode.OK, await Post(client, "end/2"));
+        Assert.Equal(HttpStatusCode.OK, await Plan(client, clock.UtcNow));
         Assert.Equal(HttpStatusCode.NotFound, await Post(client, "start/9"));
     }
 }

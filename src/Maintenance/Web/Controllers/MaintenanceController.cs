@@ -103,9 +103,9 @@ public class MaintenanceController : ControllerBase
         if (maintenanceEvent is not null)
         {
             // A new plan is refused while the last event is running, or still planned (neither
-            // started nor canceled). A finished or canceled last event allows one.
+            // started, canceled nor ended). A finished or canceled last event allows one.
             if ((maintenanceEvent.StartedDate is not null && maintenanceEvent.FinishedDate is null) ||
-                (maintenanceEvent.CanceledDate is null && maintenanceEvent.StartedDate is null))
+                (maintenanceEvent.CanceledDate is null && maintenanceEvent.StartedDate is null && maintenanceEvent.FinishedDate is null))
             {
                 return Conflict();
             }
@@ -114,7 +114,7 @@ public class MaintenanceController : ControllerBase
         // The planned start is stored in UTC so comparisons with UtcNow in the status query hold.
         maintenanceEvent = new MaintenanceEvent
         {
-            PlannedStartDate = command.PlannedStartDate.ToUniversalTime(),
+            PlannedStartDate = command.PlannedStartDate!.Value.ToUniversalTime(),
             Message = command.Message
         };
 

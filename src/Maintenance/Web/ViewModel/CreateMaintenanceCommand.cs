@@ -12,9 +12,8 @@ public class CreateMaintenanceCommand
     public string Message { get; set; } = null!;
 
     /// <summary>
-    /// Required has no effect on a non-nullable DateTime; an omitted value binds as the default
-    /// date.
+    /// Nullable so that Required refuses a request that omits it.
     /// </summary>
     [Required]
-    public DateTime PlannedStartDate { get; set; }
+    public DateTime? PlannedStartDate { get; set; }
 }
