@@ -37,7 +37,7 @@ namespace EvreNia.Core.Web.EndpointValidation
             return ValidateAssembly(entryAssembly, ignoredAssemblies);
         }
 
-        private string GetUrlFromAttributes(Type type, IEnumerable<Attribute> controllerAttributes, IEnumerable<Attribute> actionAttributes)
+        private string GetUrlFromAttributes(Type type, string actionName, IEnumerable<Attribute> controllerAttributes, IEnumerable<Attribute> actionAttributes)
         {
             string controllerUrl = string.Empty;
             foreach (var attr in controllerAttributes)
@@ -51,8 +51,10 @@ namespace EvreNia.Core.Web.EndpointValidation
                 }
             }
             // The controller token is the class name with "Controller" removed, for example
-            // OrdersController gives "Orders" in "api/[controller]".
-            controllerUrl = AttributeRouteModel.ReplaceTokens(controllerUrl, new Dictionary<string, string>() { { "controller", type.Name.Replace("Controller", string.Empty) } });
+            // OrdersController gives "Orders" in "api/[controller]"; the action token is the method
+            // name without "Async", and the area token the controller's Area.
+            controllerUrl = AttributeRouteModel.ReplaceTokens(controllerUrl, new Dictionary<string, string>() { { "controller", type.Name.Replace("Controller", string.Empty) },
+                { "action", actionName.EndsWith("Async") ? actionName[..^5] : actionName }, { "area", type.GetCustomAttribute<AreaAttribute>()?.RouteValue ?? string.Empty } });
 
             foreach (var attr in actionAttributes)
             {
@@ -101,7 +103,7 @@ namespace EvreNia.Core.Web.EndpointValidation
                     ControllerAttributes = ma.DeclaringType.GetCustomAttributes(),
                     ActionName = ma.Name,
                     ActionAttributes = ma.GetCustomAttributes(),
-                    Url = GetUrlFromAttributes(ma.DeclaringType, ma.DeclaringType.GetCustomAttributes(), ma.GetCustomAttributes())
+                    Url = GetUrlFromAttributes(ma.DeclaringType, ma.Name, ma.DeclaringType.GetCustomAttributes(), ma.GetCustomAttributes())
                 })
                 .OrderBy(x => x.ControllerName).ThenBy(x => x.ActionName).ToList() : new List<EndpointValidationResultItem>();
 
