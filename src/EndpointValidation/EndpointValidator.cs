@@ -54,7 +54,7 @@ namespace EvreNia.Core.Web.EndpointValidation
             // OrdersController gives "Orders" in "api/[controller]"; the action token is the method
             // name without "Async", and the area token the controller's Area.
             controllerUrl = AttributeRouteModel.ReplaceTokens(controllerUrl, new Dictionary<string, string>() { { "controller", type.Name.Replace("Controller", string.Empty) },
-                { "action", actionName.EndsWith("Async") ? actionName[..^5] : actionName }, { "area", type.GetCustomAttribute<AreaAttribute>()?.RouteValue ?? string.Empty } });
+                { "action", actionName.EndsWith("Async") ? actionName[..^5] : actionName }, { "area", controllerAttributes.OfType<AreaAttribute>().FirstOrDefault()?.RouteValue ?? string.Empty } });
 
             foreach (var attr in actionAttributes)
             {
