@@ -144,7 +144,7 @@ namespace EvreNia.Core.Web.EndpointValidation
                     (
                         a =>
                         {
-                            var (prot, conf, attr) = a.ProtectionSource();
+                            var (protectionSource, authorizeAttribute, authorizationFilter) = a.ProtectionSource();
                             return new
                             {
                                 Assembly = a.Assembly.GetName().Name,
@@ -152,14 +152,14 @@ namespace EvreNia.Core.Web.EndpointValidation
                                 Action = a.ActionName,
                                 Url = a.Url,
                                 Protection = a.IsProtected() ? PROTECTED_TEXT : NOT_PROTECTED_TEXT,
-                                ProtectionSource = prot,
-                                AuthorizeAttribute = conf?.GetType().Name ?? string.Empty,
-                                AuthorizationFilter = attr?.GetType().Name ?? string.Empty,
-                                AuthenticationSchemes = conf?.AuthenticationSchemes,
-                                Policy = conf?.Policy ?? string.Empty,
-                                Roles = conf?.Roles ?? string.Empty,
+                                ProtectionSource = protectionSource,
+                                AuthorizeAttribute = authorizeAttribute?.GetType().Name ?? string.Empty,
+                                AuthorizationFilter = authorizationFilter?.GetType().Name ?? string.Empty,
+                                AuthenticationSchemes = authorizeAttribute?.AuthenticationSchemes,
+                                Policy = authorizeAttribute?.Policy ?? string.Empty,
+                                Roles = authorizeAttribute?.Roles ?? string.Empty,
                                 Reason = a.ActionAttributes.Any(r => r.GetType().Name == nameof(AuthorizedByAttribute)) ? ((AuthorizedByAttribute)a.ActionAttributes.First(s => s.GetType().Name == nameof(AuthorizedByAttribute))).Reason : string.Empty,
-                                Todo = a.ActionAttributes.Any(u => u.GetType().Name == nameof(AuthorizationTodoAttribute)) ? string.Join("; ", a.ActionAttributes.Where(x => x.GetType().Name == nameof(AuthorizationTodoAttribute)).Select(@as => ((AuthorizationTodoAttribute)@as).Todo)) : string.Empty
+                                Todo = a.ActionAttributes.Any(u => u.GetType().Name == nameof(AuthorizationTodoAttribute)) ? string.Join("; ", a.ActionAttributes.Where(x => x.GetType().Name == nameof(AuthorizationTodoAttribute)).Select(todo => ((AuthorizationTodoAttribute)todo).Todo)) : string.Empty
                             };
                         }
                     )
