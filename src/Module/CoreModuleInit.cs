@@ -161,10 +161,10 @@ public static class ServiceCollectionExtensions
         services.AddScoped<IDbConnectionFactory, DbConnectionFactory>();
         automapperProfiles.Add(new AutoMapperProfile());
 
-        var controller = Assembly.GetAssembly(typeof(ServiceCollectionExtensions));
+        var controllerAssembly = Assembly.GetAssembly(typeof(ServiceCollectionExtensions));
         // Registers this assembly's controllers so the host discovers them even when it lives in
         // another assembly.
-        services.AddControllers().PartManager.ApplicationParts.Add(new AssemblyPart(controller));
+        services.AddControllers().PartManager.ApplicationParts.Add(new AssemblyPart(controllerAssembly));
 
 
         // Both handlers are registered because policies can be checked with or without a resource.
