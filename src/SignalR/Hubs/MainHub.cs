@@ -37,8 +37,7 @@ public class MainHub : Hub
         var processor = _signalRProcessorFactory.GetSignalRProcessor(topic.ToLowerInvariant());
         if (processor != null)
         {
-            var result = await processor.ProcessAsync(message);
-            return result;
+            return await processor.ProcessAsync(message);
         }
         return null;
     }

@@ -440,7 +440,7 @@ public class AccountController : ControllerBase
         if (userAndRoles == null)
         {
             // User doesn't exist!
-            return (null);
+            return null;
         }
 
         // Otherwise, let's return it!

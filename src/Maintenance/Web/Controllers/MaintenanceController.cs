@@ -234,9 +234,8 @@ public class MaintenanceController : ControllerBase
     private async Task<MaintenanceEvent?> GetLastMaintenanceEventAsync()
     {
         using var db = _dbContextFactory.CreateDbContext();
-        var res = await db.MaintenanceEvents
+        return await db.MaintenanceEvents
             .OrderByDescending(e => e.Id)
             .FirstOrDefaultAsync();
-        return res;
     }
 }
